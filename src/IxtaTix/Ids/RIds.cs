@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace IxtaTix
+{
+    public class AgrDef { public string Cls = "", Pset = "", Name = "", Type = ""; }
+
+    public class RSrc
+    {
+        public Guid Id;
+        public string Kind = "", Name = "", Cls = "", IfcProp = "";
+        public bool Mapped;
+        public bool Writable => Kind == "prop" || Kind == "agr" || Kind == "param";
+        public string Label => Kind == "prop" ? "свойство «" + Name + "»"
+            : Kind == "agr" ? "свойство «" + Name + "» (будет создано)"
+            : Kind == "param" ? "параметр Renga «" + Name + "»"
+            : Kind == "qty" ? "расчётная характеристика «" + Name + "»"
+            : Kind == "compound" ? "составной источник"
+            : Kind == "missing" ? "источник " + Id.ToString("B") + " не найден в проекте" : Name;
+    }
+
+    public class RMap
+    {
+        public string Path = "";
+
+        public static RMap Load(string path)
+        {
+            RMap m = new RMap { Path = path };
+            string txt = File.ReadAllText(path, System.Text.Encoding.UTF8);
+            using (System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(txt,
+                new System.Text.Json.JsonDocumentOptions
+                    { AllowTrailingCommas = true, CommentHandling = System.Text.Json.JsonCommentHandling.Skip }))
+            {
+                foreach (System.Text.Json.JsonProperty e in doc.RootElement.EnumerateObject())
+                {
+                    if (e.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                    string cls = e.Name.Split('.')[0];
+                    Dictionary<string, Tuple<string, string>> o;
+                    if (!m.ByClass.TryGetValue(cls, out o))
+                        m.ByClass[cls] = o = new Dictionary<string, Tuple<string, string>>(StringComparer.OrdinalIgnoreCase);
+                    foreach (System.Text.Json.JsonProperty p in e.Value.EnumerateObject())
+                    {
+                        if (p.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                        if (p.Name == "attributes")
+                        {
+                            foreach (System.Text.Json.JsonProperty a in p.Value.EnumerateObject())
+                                if (a.Value.ValueKind == System.Text.Json.JsonValueKind.String && !o.ContainsKey(a.Name))
+                                    o[a.Name] = Tuple.Create("(атрибут)", a.Value.GetString());
+                            continue;
+                        }
+                        foreach (System.Text.Json.JsonProperty k in p.Value.EnumerateObject())
+                        {
+                            if (k.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                            foreach (System.Text.Json.JsonProperty f in k.Value.EnumerateObject())
+                                if (f.Value.ValueKind == System.Text.Json.JsonValueKind.String && !o.ContainsKey(f.Name))
+                                    o[f.Name] = Tuple.Create(k.Name, f.Value.GetString());
+                        }
+                    }
+                }
+            }
+            return m;
+        }
+        public Tuple<string, string> Get(string cls, string prop)
+        { Dictionary<string, Tuple<string, string>> o; Tuple<string, string> t;
+          return ByClass.TryGetValue(cls ?? "", out o) && o.TryGetValue(prop, out t) ? t : null; }
+        public Dictionary<string, Dictionary<string, Tuple<string, string>>> ByClass =
+            new Dictionary<string, Dictionary<string, Tuple<string, string>>>(StringComparer.OrdinalIgnoreCase);
+    }
+}

@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace IxtaTix {
+    public interface IMappingHints {
+        IEnumerable<MapProp> PropsFor(string ifcClass);
+    }
+}
