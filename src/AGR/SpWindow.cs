@@ -761,9 +761,9 @@ namespace IxtaTix
                     "par", "Источник в Renga", typeof(string), "val", "Значение", typeof(string),
                     "res", "Нарушение", typeof(string), "h_st", "", typeof(string));
                 foreach (var kv in checks)
-                    foreach (var e in kv.Value.Where(y => y.Problems > 0))
-                        foreach (var r in e.Results.Where(y => y.Status != "ok"))
-                            p.Add(new object[] { kv.Key.Title, e.Name, r.Param, r.Value, r.Problem, "error" });
+                    foreach (var el in kv.Value.Where(y => y.Problems > 0))
+                        foreach (var r in el.Results.Where(y => y.Status != "ok"))
+                            p.Add(new object[] { kv.Key.Title, el.Name, r.Param, r.Value, r.Problem, "error" });
                 sheets.Add(SheetOf("Параметры", p));
             }
             SaveXlsx("Анализ_СтроимПросто.xlsx", sheets);

@@ -4,6 +4,39 @@ using System.Linq;
 
 namespace IxtaTix
 {
+    public class SpReq
+    {
+        public string Pset = "";
+        public string Prop = "";
+        public bool Optional = false;
+        public string Text = "";
+        public List<string> Enum = new List<string>();
+        public string Pattern = "";
+        public string Value = "";
+    }
+
+    public class SpRef
+    {
+        public string Name = "";
+        public string Guid = "";
+        public string Model = "";
+        public string IfcClass = "";
+        public long RevitId = 0;
+        public string Key
+        {
+            get { return Model + "|" + (Guid.Length > 0 ? Guid : Name); }
+        }
+    }
+
+    public class SpIssue
+    {
+        public string Kind = "";
+        public string Text = "";
+        public string Detail = "";
+        public string Image = "";
+        public List<SpRef> Refs = new List<SpRef>();
+    }
+
     public class SpGroup
     {
         public int Errors = 0;

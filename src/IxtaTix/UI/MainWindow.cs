@@ -49,7 +49,7 @@ namespace IxtaTix
         {
             this.renga = renga;
             Safety.EnsureEncodings();
-            RalveviaWindow.Guard();
+            AgrWindow.Guard();
 
             InitializeComponent();
             idsGrid.ItemsSource = idsRows;

@@ -1,5 +1,6 @@
+using System;
 using System.Windows;
-using AgrIdsEngine;
+using System.Windows.Media;
 
 namespace IxtaTix {
   // -------- список синтаксиса --------
@@ -40,5 +41,36 @@ namespace IxtaTix {
     public string Status { get; set; }
     public string Note { get; set; }
     public string Sev { get; set; }
+  }
+
+  // -------- строки окна «Проверка по IDS» --------
+  public class IdsRow {
+    bool use;
+    public Action Changed;
+    public string Path { get; set; }
+    public string Label { get; set; }
+    public int Specs { get; set; }
+    public string Classes { get; set; }
+    public bool Use { get { return use; } set { use = value; Changed?.Invoke(); } }
+  }
+
+  public class SpecRow {
+    public int Index;
+    public string Ids { get; set; }
+    public string Name { get; set; }
+    public int Total { get; set; }
+    public int Failed { get; set; }
+    public string St { get; set; }
+    public Brush StBrush { get; set; }
+  }
+
+  public class ItemRow {
+    public int Index;
+    public string Name { get; set; }
+    public string Count { get; set; }
+    public string Level { get; set; }
+    public string Errs { get; set; }
+    public string ErrsFull { get; set; }
+    public string Ids { get; set; }
   }
 }

@@ -47,7 +47,7 @@ namespace IxtaTix
       {
          InitializeComponent(); Init(bridge);
          userDict = acfg.Map("elcodes_dict");
-         FillMapCombo(mapCombo);
+         FillMapCombo(mapCombo, "");
          chkOverwrite.IsChecked = acfg.B("elcodes_overwrite", false);
          chkOnlyEmpty.IsChecked = acfg.B("elcodes_only_empty", false);
          chkSel.IsChecked = SelectedIds().Length > 0;
