@@ -57,6 +57,7 @@ namespace IxtaTix
         protected void Init(RengaBridge bridge)
         {
             Guard();
+            Resources.MergedDictionaries.Add((ResourceDictionary)Application.LoadComponent(new Uri("/IxtaTix.Renga;component/AgrTheme.xaml", UriKind.Relative)));
             rb = bridge;
             cfg = Config.Load();
             acfg = AgrConfig.Load();

@@ -21,7 +21,7 @@ public interface IApplication
 }
 
 /// <summary>The in-memory application that a host or a test sets up.</summary>
-public class Application : IApplication
+public class RengaApp : IApplication
 {
     public Project? OpenProject;
     public UI Ribbon = new();
@@ -40,7 +40,7 @@ public class Application : IApplication
 /// <summary>In Renga `new ApplicationClass()` is the running program; here it is <see cref="Running"/>.</summary>
 public class ApplicationClass : IApplication
 {
-    public static Application Running = new();
+    public static RengaApp Running = new();
     public IUI UI => Running.UI;
     public IProject Project => Running.Project;
     public object ActiveView => Running.ActiveView;
@@ -68,13 +68,13 @@ public interface IUI
     void ShowMessageBox(MessageIcon icon, string title, string text);
 }
 
-public class Image : IImage
+public class RibbonImage : IImage
 {
     public string Path = "";
     public void LoadFromFile(string path) { if (!File.Exists(path)) throw new FileNotFoundException(path); Path = path; }
 }
 
-public class Action : IAction
+public class RibbonAction : IAction
 {
     public string DisplayName { get; set; } = "";
     public string ToolTip { get; set; } = "";
@@ -88,8 +88,8 @@ public class DropDownButton : IDropDownButton
 {
     public string ToolTip { get; set; } = "";
     public IImage Icon { get; set; }
-    public List<Action> Actions = new();
-    public void AddAction(IAction action) => Actions.Add((Action)action);
+    public List<RibbonAction> Actions = new();
+    public void AddAction(IAction action) => Actions.Add((RibbonAction)action);
 }
 
 public class UIPanelExtension : IUIPanelExtension
@@ -102,21 +102,21 @@ public class UI : IUI
 {
     public List<UIPanelExtension> Panels = new();
     public List<string> Messages = new();
-    public IImage CreateImage() => new Image();
-    public IAction CreateAction() => new Action();
+    public IImage CreateImage() => new RibbonImage();
+    public IAction CreateAction() => new RibbonAction();
     public IDropDownButton CreateDropDownButton() => new DropDownButton();
     public IUIPanelExtension CreateUIPanelExtension() => new UIPanelExtension();
     public void AddExtensionToPrimaryPanel(IUIPanelExtension extension) => Panels.Add((UIPanelExtension)extension);
     public void ShowMessageBox(MessageIcon icon, string title, string text) => Messages.Add(title + ": " + text);
     /// <summary>The action on the primary panel with this name, or null.</summary>
-    public Action? Find(string name) => Panels.SelectMany(p => p.Buttons).SelectMany(b => b.Actions).FirstOrDefault(a => a.DisplayName == name);
+    public RibbonAction? Find(string name) => Panels.SelectMany(p => p.Buttons).SelectMany(b => b.Actions).FirstOrDefault(a => a.DisplayName == name);
 }
 
 public sealed class ActionEventSource : IDisposable
 {
-    readonly Action action;
+    readonly RibbonAction action;
     public event EventHandler? Triggered;
-    public ActionEventSource(IAction a) { action = (Action)a; action.Triggered += Raise; }
+    public ActionEventSource(IAction a) { action = (RibbonAction)a; action.Triggered += Raise; }
     void Raise(object? s, EventArgs e) => Triggered?.Invoke(s, e);
     public void Dispose() => action.Triggered -= Raise;
 }

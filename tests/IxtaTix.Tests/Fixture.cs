@@ -6,7 +6,7 @@ namespace IxtaTix.Tests;
 /// <summary>A stand-in Renga project with objects and an IFC text whose GlobalIds are theirs.</summary>
 static class Fixture
 {
-    public static Application App(Project? p = null) => new() { OpenProject = p };
+    public static RengaApp App(Project? p = null) => new() { OpenProject = p };
 
     public static ModelObject Add(Project p, Guid type, string name) => p.Objects.Add(new ModelObject(type, name));
 
