@@ -7,7 +7,7 @@ public class AgrTests
     [Fact]
     public void AgrPropertiesAreCreatedAssignedAndAddedToMapping()
     {
-        Config.DirOverride = Path.GetDirectoryName(Fixture.Temp("x", ""));
+        Fixture.TempConfig();
         var p = new Project();
         var room = Fixture.Add(p, RengaTypes.Room, "Кухня");
         var defs = RAgr.Defs.Where(d => d.Cls == "IfcSpace" && d.Pset == "RusSet_AGR").ToList();
@@ -34,7 +34,7 @@ public class AgrTests
         Assert.Null(RAgr.Write(p, room, basement, "да"));
         Assert.Equal("Да", RAgr.Read(room, basement));
 
-        var file = Path.Combine(Config.Dir, "map.json");
+        var file = Path.Combine(Path.GetDirectoryName(Fixture.Temp("x", ""))!, "map.json");
         Assert.Equal(file, RAgr.AddToMapping("", "", toAdd, out int added, out _, file));
         Assert.Equal(3, added);
         RAgr.AddToMapping(file, "", toAdd.Take(1).Append(Tuple.Create("IfcSpace", "RusSet_Common", "RUS_Name", RengaParams.RoomName)), out added, out _);

@@ -22,6 +22,9 @@ static class Fixture
 
     public static string NewGid() => IfcStep.Compress(Guid.NewGuid());
 
+    /// <summary>Настройки плагина — во временном каталоге тестов.</summary>
+    public static void TempConfig() => Config.DirOverride ??= Path.Combine(Path.GetTempPath(), "IxtaTix.Tests", "config");
+
     public static string Temp(string name, string text)
     {
         var dir = Path.Combine(Path.GetTempPath(), "IxtaTix.Tests", Guid.NewGuid().ToString("N"));
