@@ -75,7 +75,7 @@ namespace PriviVia
             if (last == null || Math.Abs(last[0] - p.X) > 1e-6 || Math.Abs(last[1] - p.Y) > 1e-6)
                 ci.Pts.Add(new[] { p.X, p.Y });
         }
-        static CurveIn Curve(ICurve2D c, long id, string kind = "line")
+        internal static CurveIn Curve(ICurve2D c, long id, string kind = "line")
         {
             var ci = new CurveIn { Id = id, Kind = kind };
             Tess(c, ci);
