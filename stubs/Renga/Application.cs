@@ -51,7 +51,7 @@ public class ApplicationClass : IApplication
     public string LastError => Running.LastError;
 }
 
-public enum MessageIcon { MessageIcon_Info, MessageIcon_Warning, MessageIcon_Error }
+public enum MessageIcon { MessageIcon_Info, MessageIcon_Error }
 
 public interface IImage { void LoadFromFile(string path); }
 public interface IAction { string DisplayName { get; set; } string ToolTip { get; set; } IImage Icon { get; set; } }

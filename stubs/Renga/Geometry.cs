@@ -7,7 +7,7 @@ public struct Point2D
     public Point2D(double x, double y) { X = x; Y = y; }
 }
 
-public enum Curve2DType { Curve2DType_Undefined, Curve2DType_LineSegment, Curve2DType_Arc, Curve2DType_PolyCurve }
+public enum Curve2DType { Curve2DType_LineSegment, Curve2DType_Arc, Curve2DType_PolyCurve }
 
 public interface ICurve2D
 {

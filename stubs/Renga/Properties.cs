@@ -42,12 +42,11 @@ class Parameters : IParameterContainer
 
 public enum PropertyType
 {
-    PropertyType_Undefined, PropertyType_Double, PropertyType_String, PropertyType_Angle, PropertyType_Area,
-    PropertyType_Boolean, PropertyType_Enumeration, PropertyType_Integer, PropertyType_Length, PropertyType_Logical,
-    PropertyType_Mass, PropertyType_Volume
+    PropertyType_Double, PropertyType_String, PropertyType_Area, PropertyType_Boolean,
+    PropertyType_Enumeration, PropertyType_Integer, PropertyType_Length, PropertyType_Logical
 }
 
-public enum Logical { Logical_False, Logical_True, Logical_Indeterminate }
+public enum Logical { Logical_False, Logical_True }
 public enum AreaUnit { AreaUnit_Meters2 }
 public enum LengthUnit { LengthUnit_Meters }
 public enum VolumeUnit { VolumeUnit_Meters3 }
@@ -134,7 +133,7 @@ public class PropertyManager : IPropertyManager
     public bool IsPropertyAssignedToType(Guid id, Guid objectType) => assigned.Contains((id, objectType));
 }
 
-public enum QuantityType { QuantityType_Unknown, QuantityType_Count, QuantityType_Length, QuantityType_Area, QuantityType_Volume, QuantityType_Mass, QuantityType_Elevation }
+public enum QuantityType { QuantityType_Count, QuantityType_Length, QuantityType_Area, QuantityType_Volume, QuantityType_Mass, QuantityType_Elevation }
 
 public interface IQuantity
 {

@@ -67,6 +67,8 @@ namespace IxtaTix
         {
             if (Project == null) { Msg("Откройте проект Renga."); return; }
             LoadMap();
+            if (typeCls.Count == 0)
+            { Msg("Не найден файл сопоставления типов IFC Renga (export_type.json) — по нему определяется класс IFC объекта."); return; }
             string scope = scopeGeom.IsChecked == true ? "geom" : scopeSel.IsChecked == true ? "sel" : "all";
             acfg.Set("bld_scope", scope); acfg.Save();
             var sel = scope == "sel" ? new HashSet<int>(SelectedIds()) : null;
