@@ -124,6 +124,12 @@ public class ZoneTests
         Assert.Contains("Недотянуто 15 мм до стены", Assert.Single(res.Orphans, p => p.Kind == "gap").Text);
         Assert.Equal(2, res.Orphans.Count);
 
+        var twice = Partition(0);
+        twice.Lines.Add(Line(1000, 3000, 1500, 3000, 6));
+        var on = Only(Run(twice).Orphans, "overlap");
+        At(on, 1250, 3000);
+        Assert.Equal(new long[] { 5, 6 }, on.Ids.OrderBy(i => i));
+
         var stray = Partition(0);
         stray.Lines.Add(Line(10000, 0, 11000, 0, 7));
         var free = Run(stray).Orphans;
