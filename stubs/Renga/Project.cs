@@ -30,7 +30,6 @@ public class Project : IProject
     public PropertyManager Properties = new();
     /// <summary>The IFC text an export writes; null — the export fails.</summary>
     public string? IfcText;
-    public IIfcExportSettings? LastExport;
     internal string Error = "";
     bool active;
 
@@ -42,7 +41,6 @@ public class Project : IProject
 
     public int ExportToIfc2(string file, bool overwrite, IIfcExportSettings settings)
     {
-        LastExport = settings;
         if (IfcText == null) { Error = "Нет данных IFC для выгрузки"; return 1; }
         if (File.Exists(file) && !overwrite) { Error = "Файл уже есть: " + file; return 2; }
         File.WriteAllText(file, IfcText);
