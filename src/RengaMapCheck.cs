@@ -13,7 +13,7 @@ namespace IxtaTix
     public static class RengaMapCheck
     {
         public const string Attributes = "(атрибуты)";
-        static readonly Regex OneGuid = new Regex(@"^\{([0-9A-Fa-f\-]{36})\}$");
+        static readonly Regex OneGuid = new Regex(@"^\{([0-9A-Fa-f]{8}(?:-[0-9A-Fa-f]{4}){3}-[0-9A-Fa-f]{12})\}$");
         static readonly string[] projectLevel = { "IfcProject", "IfcSite", "IfcBuilding", "IfcBuildingStorey" };
 
         /// <summary>Узел JSON со строкой, на которой он стоит (у значения свойства — строка ключа).</summary>

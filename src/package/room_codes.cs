@@ -191,7 +191,7 @@ namespace IxtaTix
             foreach (string other in names.Skip(1).Select(Normalize).Where(x => x.Length > 0))
                 foreach (var m in all.Where(m => m.Source == "похожесть"))
                     m.Score = Math.Max(m.Score, Math.Min(99, Math.Max(0, (int)(0.8 * Similarity(other, m.Item)) + prefer(m.Item))));
-            return all.Select((m, i) => new { m, i }).OrderBy(x => x.m.Source == "похожесть" ? 1 : 0).ThenByDescending(x => x.m.Score).ThenBy(x => x.i)
+            return all.Select((m, i) => new { m, i }).OrderBy(x => x.m.Source == "словарь" || x.m.Source == "код" ? 0 : 1).ThenByDescending(x => x.m.Score).ThenBy(x => x.i)
                 .Select(x => x.m).Take(n).ToList();
         }
 

@@ -52,6 +52,9 @@ public class CodesTests
         var m = RoomCodesCore.MatchElement(new[] { "Перегородка 100 мм", "Стены" }, "IfcWall", els, new Dictionary<string, string>(), 5);
         Assert.Equal("ЭЛ 30 10 20", m[0].Item.Code);
         Assert.True(m[0].Score >= 88);
+        // точное имя — выше кода, чьё наименование лишь входит в имя
+        Assert.Equal("ЭЛ 10 20 40", RoomCodesCore.MatchElement(new[] { "Подпорная стена" }, "IfcWall", els, new Dictionary<string, string>(), 5)[0].Item.Code);
+        Assert.Equal("ЭЛ 30 10 15", RoomCodesCore.MatchElement(new[] { "Стена 200 мм" }, "IfcWall", els, new Dictionary<string, string>(), 5)[0].Item.Code);
         Assert.All(RoomCodesCore.Builtin(), c => Assert.StartsWith("ПЗ 30", c.Code));
     }
 

@@ -35,7 +35,8 @@ public class MapCheckTests
     {
         var types = Fixture.Temp("export_type.json", "{\n  \"IfcWal\": [\"" + WallType + "\"],\n  \"IfcSlab\": [\"плита\"]\n}\n");
         var pars = ParamMap("    \"psets\": {\n      \"Pset_WallCommon\": { \"Reference\": \"" + Mark + "\", \"Status\": \"текст\" },\n"
-            + "      \"Pset_Other\": { \"reference\": \"" + Mark + "\", \"Own\": \"{" + Guid.NewGuid() + "}\" }\n    }");
+            + "      \"Pset_Other\": { \"reference\": \"" + Mark + "\", \"Own\": \"{" + Guid.NewGuid() + "}\" },\n"
+            + "      \"Pset_Dash\": { \"Code\": \"{99ffedaa-c1bb-4a48-b9c24-ecc23866830}\" }\n    }");
         var m = RengaMapCheck.Check(types, pars);
         string At(string file, int line, string code) => Assert.Single(m.Issues, i => i.File == file && i.Line == line && i.Code == code).Sev;
 
@@ -44,7 +45,8 @@ public class MapCheckTests
         Assert.Equal(Sev.Warning, At("export_attr_qto_pset.json", 5, "source"));
         Assert.Equal(Sev.Warning, At("export_attr_qto_pset.json", 6, "twice"));
         Assert.Equal(Sev.Info, At("export_attr_qto_pset.json", 6, "source"));
-        Assert.Equal(5, m.Issues.Count);
+        Assert.Equal(Sev.Warning, At("export_attr_qto_pset.json", 7, "source"));
+        Assert.Equal(6, m.Issues.Count);
 
         var broken = Fixture.Temp("broken.json", "{\n  \"IfcWall\": {\n    \"psets\": { \"A\": { \"B\": \"x\" }\n  }\n");
         var none = RengaMapCheck.Check(Path.Combine(Path.GetDirectoryName(broken)!, "nofile.json"), broken);

@@ -26,7 +26,7 @@ namespace IxtaTix {
 
   // -------- список элементов --------
   public class ItemView {
-    public string Uid;
+    public string Uid { get; set; }
     public string Name { get; set; }
     public string What { get; set; }
   }
