@@ -137,6 +137,40 @@ public class ZoneTests
         Assert.All(free, p => Assert.Equal("free", p.Kind));
     }
 
+    static CurveIn Wall(double x0, double y0, double x1, double y1) => new()
+        { Kind = "wall", Pts = { new[] { x0, y0 }, new[] { x1, y0 }, new[] { x1, y1 }, new[] { x0, y1 }, new[] { x0, y0 } } };
+
+    [Fact]
+    public void ManualRoomsAgainstWalls()
+    {
+        // грани наружных стен: x 200..7800, y 200..3800; перегородка x 3400..3600; помещения с ручным контуром
+        var plan = new PlanIn { WallPolys = { Wall(0, 0, 200, 4000), Wall(7800, 0, 8000, 4000), Wall(200, 0, 7800, 200), Wall(200, 3800, 7800, 4000), Wall(3400, 100, 3600, 3900) } };
+        void Room(long id, double m2, params double[] xy) { var loop = Ring(id, xy); plan.Areas.Add(Area(id, m2, loop)); plan.Lines.AddRange(loop); }
+        Room(1, 5.706, 215, 200, 1800, 200, 1800, 3800, 215, 3800);          // 15 мм до западной стены
+        Room(2, 5.76, 1800, 200, 3400, 200, 3400, 3800, 1800, 3800);         // общая граница с 1
+        Room(3, 4.32, 3300, 200, 5700, 200, 5700, 2000, 3300, 2000);         // сквозь перегородку на 100 мм
+        Room(4, 3.78, 5700, 200, 7800, 200, 7800, 2000, 5700, 2000);         // чистое
+        Room(5, 7.587, 3600, 2000, 7800, 2000, 7830, 3800, 3600, 3800);      // угол в восточной стене на 30 мм
+        var res = Run(plan);
+        List<Place> Of(long id) => res.Areas.Single(a => a.Area.Id == id).Places;
+
+        var gap = Only(Of(1), "gap");
+        Assert.Equal("Недотянуто 15 мм до стены", gap.Text);
+        Assert.InRange(gap.X, 200, 215);
+        Assert.Equal("Наложение с «3»", Only(Of(2), "overlap").Text);
+        Assert.Contains(Of(3), p => p.Kind == "overshoot" && p.Text.Contains("Перехлёст: выход за стену 100 мм"));
+        Assert.Contains(Of(3), p => p.Kinds.Contains("overlap"));
+        Assert.Empty(Of(4));
+        At(Only(Of(5), "overshoot"), 7830, 3800);
+        Assert.Equal("Перехлёст: заход в стену 30 мм", Of(5)[0].Text);
+        Assert.Empty(res.Orphans);
+
+        // участки контура одного помещения друг на друге — ошибка и у помещения
+        var self = new PlanIn { Areas = { Area(6, 12, Ring(6, 0, 0, 4000, 0, 4000, 3000, 0, 3000)) } };
+        self.Lines.AddRange(self.Areas[0].Loops[0].Append(Line(1000, 3000, 1500, 3000, 6)));
+        Assert.Contains("Наложение: линия на линию 500 мм", Only(Run(self).Areas[0].Places, "overlap").Text);
+    }
+
     [Fact]
     public void GapThresholdComesFromSettings()
     {

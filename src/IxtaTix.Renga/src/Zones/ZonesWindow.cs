@@ -109,11 +109,13 @@ namespace PriviVia
             if (percent >= 0) progress.Value = Math.Min(100, percent);
         }
 
-        /// <summary>Уровни для проверки, все отмечены.</summary>
+        /// <summary>Уровни для проверки: у уже показанных — отметки пользователя, новые отмечены.</summary>
         public void SetScopes(List<SchemeLevel> list)
         {
+            var off = lstScopes.Items.OfType<CheckBox>().Where(c => c.IsChecked != true).Select(c => (SchemeLevel)c.Tag)
+                .Select(s => Tuple.Create(s.SchemeId, s.LevelId)).ToList();
             lstScopes.Items.Clear();
-            foreach (var s in list) lstScopes.Items.Add(new CheckBox { Content = s.ToString(), IsChecked = true, Tag = s });
+            foreach (var s in list) lstScopes.Items.Add(new CheckBox { Content = s.ToString(), IsChecked = !off.Contains(Tuple.Create(s.SchemeId, s.LevelId)), Tag = s });
         }
 
         public List<SchemeLevel> Chosen()
@@ -164,7 +166,7 @@ namespace PriviVia
             var cur = CurArea();
             if (cur == null) return;
             foreach (var p in cur.Item2.Places)
-                lstPlaces.Items.Add(new ListBoxItem { Content = string.Join(", ", p.Kinds.Select(k => ZoneCore.Titles[k])) + ": " + p.Text, Tag = p });
+                lstPlaces.Items.Add(new ListBoxItem { Content = p.Text, Tag = p });
         }
 
         /// <summary>Показать выбранное место (или всю зону) в программе.</summary>

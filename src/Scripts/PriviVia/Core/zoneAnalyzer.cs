@@ -6,7 +6,7 @@ namespace PriviVia
 {
     // Движок проверки контуров: по каждой зоне/помещению — замкнутость, стыки участков,
     // площадь, короткие участки, острые углы, узкие места; по линиям — недотянутые,
-    // перехлёсты, заходы в стену, наложения и висящие концы. Близкие проблемы одной
+    // перехлёсты, заходы в стену и выход за неё, наложения и висящие концы. Близкие проблемы одной
     // зоны сливаются в одно место.
     class Analyzer
     {
@@ -46,7 +46,7 @@ namespace PriviVia
             var rings = new Dictionary<long, List<Poly>>();
             foreach (var a in plan.Areas) rings[a.Id] = CheckArea(a);
             CheckOverlaps(rings);
-            CheckLines();
+            CheckLines(rings);
             foreach (var a in plan.Areas)
             {
                 var ar = new AreaRes { Area = a, Places = Merge(byArea[a.Id]) };
@@ -257,18 +257,84 @@ namespace PriviVia
 
         // ---------------- линии ----------------
 
-        void CheckLines()
+        void CheckLines(Dictionary<long, List<Poly>> rings)
         {
             foreach (var l in lines)
             {
+                // стены — у всех участков, сходятся их концы или нет
+                IntoWall(l);
+                foreach (var w in walls)
+                    if (w.Closed && l.Near(w, st.GapMm)) { AlongWall(l, w, rings); Through(l, w); }
                 if (l.Closed || l.Len <= Eps) continue;
                 End(l, 0);
                 End(l, l.Len);
             }
-            // линии, лежащие друг на друге
+            // линии, лежащие друг на друге; участки контуров двух помещений — их общая граница
             for (int i = 0; i < lines.Count; i++)
                 for (int j = i + 1; j < lines.Count; j++)
-                    if (lines[i].Near(lines[j], Eps)) OnEachOther(lines[i], lines[j]);
+                    if (lines[i].Near(lines[j], Eps) && (lines[i].Id == lines[j].Id || !byArea.ContainsKey(lines[i].Id) || !byArea.ContainsKey(lines[j].Id)))
+                        OnEachOther(lines[i], lines[j]);
+        }
+
+        // заход в стену: вершина линии внутри стены не глубже GapMm
+        void IntoWall(Poly l)
+        {
+            for (int i = 0; i < l.N; i++)
+            {
+                double depth = 0, bx = 0, by = 0, qx, qy, qs;
+                foreach (var w in walls)
+                {
+                    if (!w.Closed || !w.Inside(l.X[i], l.Y[i])) continue;
+                    double d = w.Nearest(l.X[i], l.Y[i], double.MaxValue, out qx, out qy, out qs);
+                    if (d > depth) { depth = d; bx = qx; by = qy; }
+                }
+                if (depth > Eps && depth <= st.GapMm)
+                    Put(Make("overshoot", ZoneCore.Titles["overshoot"] + ": заход в стену " + ZoneCore.Mm(depth), depth, l.Id, l.X[i], l.Y[i], bx, by), l.Id);
+            }
+        }
+
+        // участок вдоль грани стены, не дошедший до неё: параллелен грани ближе GapMm,
+        // полоса между ними не в стене и не в своём помещении
+        void AlongWall(Poly l, Poly w, Dictionary<long, List<Poly>> rings)
+        {
+            List<Poly> own;
+            rings.TryGetValue(l.Id, out own);
+            for (int i = 0; i < l.N - 1; i++)
+                for (int j = 0; j < w.N - 1; j++)
+                {
+                    double dx = w.X[j + 1] - w.X[j], dy = w.Y[j + 1] - w.Y[j], lw = w.S[j + 1] - w.S[j];
+                    if (lw <= 0) continue;
+                    dx /= lw; dy /= lw;
+                    double h0 = (l.X[i] - w.X[j]) * dy - (l.Y[i] - w.Y[j]) * dx, h1 = (l.X[i + 1] - w.X[j]) * dy - (l.Y[i + 1] - w.Y[j]) * dx;
+                    if (Math.Abs(h0 - h1) > Eps || Math.Abs(h0) <= Eps || Math.Abs(h0) > st.GapMm) continue;
+                    double t0 = (l.X[i] - w.X[j]) * dx + (l.Y[i] - w.Y[j]) * dy, t1 = (l.X[i + 1] - w.X[j]) * dx + (l.Y[i + 1] - w.Y[j]) * dy;
+                    double lo = Math.Max(0, Math.Min(t0, t1)), hi = Math.Min(lw, Math.Max(t0, t1));
+                    if (hi - lo <= Eps) continue;
+                    double m = (lo + hi) / 2, h = (h0 + h1) / 2, fx = w.X[j] + dx * m, fy = w.Y[j] + dy * m;
+                    double cx = fx + dy * h / 2, cy = fy - dx * h / 2;
+                    if (w.Inside(cx, cy) || (own != null && own.Count(r => r.Inside(cx, cy)) % 2 == 1)) continue;
+                    Put(Make("gap", ZoneCore.Titles["gap"] + " " + ZoneCore.Mm(Math.Abs(h)) + " до " + ZoneCore.W(w.Kind, 1), Math.Abs(h), l.Id,
+                        fx + dy * h, fy - dx * h, fx, fy), l.Id);
+                }
+        }
+
+        // участок проходит стену насквозь: выход за дальнюю грань — меньший из концов за стеной
+        void Through(Poly l, Poly w)
+        {
+            for (int i = 0; i < l.N - 1; i++)
+            {
+                double lo = double.MaxValue, hi = double.MinValue, t, u;
+                for (int j = 0; j < w.N - 1; j++)
+                    if (Poly.SegX(l.X[i], l.Y[i], l.X[i + 1], l.Y[i + 1], w.X[j], w.Y[j], w.X[j + 1], w.Y[j + 1], out t, out u))
+                    { lo = Math.Min(lo, t); hi = Math.Max(hi, t); }
+                double len = l.S[i + 1] - l.S[i], dx = l.X[i + 1] - l.X[i], dy = l.Y[i + 1] - l.Y[i], m = (lo + hi) / 2;
+                if (lo * len <= Eps || (1 - hi) * len <= Eps || (hi - lo) * len <= Eps || !w.Inside(l.X[i] + m * dx, l.Y[i] + m * dy)
+                    || w.Inside(l.X[i], l.Y[i]) || w.Inside(l.X[i + 1], l.Y[i + 1])) continue;
+                bool first = lo <= 1 - hi;
+                double ov = (first ? lo : 1 - hi) * len, f = first ? lo : hi;
+                Put(Make("overshoot", ZoneCore.Titles["overshoot"] + ": выход за " + ZoneCore.W(w.Kind, 2) + " " + ZoneCore.Mm(ov), ov, l.Id,
+                    first ? l.X[i] : l.X[i + 1], first ? l.Y[i] : l.Y[i + 1], l.X[i] + f * dx, l.Y[i] + f * dy), l.Id);
+            }
         }
 
         void End(Poly l, double s)
@@ -290,16 +356,8 @@ namespace PriviVia
                     touched = true;
                 }
             }
-            if (touched) return;
-            // заход в стену
-            foreach (var w in walls)
-            {
-                if (!w.Closed || !w.Inside(px, py)) continue;
-                double depth = w.Nearest(px, py, double.MaxValue, out qx, out qy, out qs);
-                if (depth > Eps && depth <= st.GapMm)
-                    Put(Make("overshoot", ZoneCore.Titles["overshoot"] + ": заход в стену " + ZoneCore.Mm(depth), depth, l.Id, px, py, qx, qy), l.Id);
-                return;
-            }
+            // заход в стену — IntoWall
+            if (touched || walls.Any(w => w.Closed && w.Inside(px, py))) return;
             // недотянуто до линии или грани стены; ничего рядом — висящий конец
             Poly best = null; double bd = double.PositiveInfinity, bx = 0, by = 0;
             foreach (var o in lines.Concat(walls))
