@@ -494,7 +494,7 @@ namespace IxtaTix
                 string an = f.Name != null && f.Name.Simple ? f.Name.V : null;
                 if (an == null || !KnownAttrs.Contains(an)) return null;   // не поддерживается — в отчёте «Не проверяется»
                 string av = GetAttr(el, an);
-                if (banned) return av != null ? "Атрибут IFC «" + an + "» должен быть пустым, а в нём «" + av + "»" : null;
+                if (banned) return av != null && MatchVal(av, f.Value, false) ? "Атрибут IFC «" + an + "» должен быть пустым, а в нём «" + av + "»" : null;
                 if (av == null) return optional ? null : "Не заполнен атрибут IFC «" + an + "»";
                 return f.Value == null || MatchVal(av, f.Value, false) ? null : "Атрибут IFC «" + an + "» = «" + av + "», а нужно " + Need(f.Value);
             }
@@ -532,7 +532,7 @@ namespace IxtaTix
             if (t == "material")
             {
                 List<string> mats = el.Materials;
-                if (banned) return mats.Count > 0 ? "Материала быть не должно, а назначен: " + string.Join(", ", mats) : null;
+                if (banned) { List<string> bad = mats.Where(delegate (string x) { return MatchVal(x, f.Value, false); }).ToList(); return bad.Count > 0 ? "Материала быть не должно, а назначен: " + string.Join(", ", bad) : null; }
                 if (mats.Count == 0) return optional ? null : "Не назначен материал";
                 if (f.Value != null && !mats.Any(delegate (string x) { return MatchVal(x, f.Value, false); })) return "Нет нужного материала (" + Need(f.Value) + "), назначены: " + string.Join(", ", mats);
                 return null;
@@ -540,7 +540,7 @@ namespace IxtaTix
             if (t == "classification")
             {
                 List<Cls> cls = el.Classifications;
-                if (banned) return cls.Count > 0 ? "Классификации быть не должно, а она назначена" : null;
+                if (banned) return cls.Any(delegate (Cls x) { return MatchVal(x.Sys, f.Sys, false) && MatchVal(x.Val, f.Value, false); }) ? "Классификации быть не должно, а она назначена" : null;
                 if (cls.Count == 0) return optional ? null : "Не назначена классификация";
                 bool any = f.Sys != null || f.Value != null ? cls.Any(delegate (Cls x) { return MatchVal(x.Sys, f.Sys, false) && MatchVal(x.Val, f.Value, false); }) : true;
                 return any ? null : "Нет нужной классификации: система " + Need(f.Sys) + ", код " + Need(f.Value);

@@ -53,6 +53,30 @@ public class IdsCheckTests
     }
 
     [Fact]
+    public void ProhibitedValueForbidsOnlyThatValue()
+    {
+        var ids = IdsText.Replace(@"<property dataType=""IFCLABEL""><propertySet><simpleValue>Pset_WallCommon</simpleValue></propertySet><baseName><simpleValue>FireRating</simpleValue></baseName></property>",
+            @"<material cardinality=""prohibited""><value><simpleValue>Бетон</simpleValue></value></material>
+        <classification cardinality=""prohibited""><system><simpleValue>Uniclass</simpleValue></system></classification>
+        <attribute cardinality=""prohibited""><name><simpleValue>Name</simpleValue></name><value><simpleValue>Временная</simpleValue></value></attribute>");
+        string G() => Fixture.NewGid();
+        var els = IfcStep.Read(Fixture.Temp("t.ifc", Fixture.Ifc(
+            $"IFCWALL('{G()}',$,'Стена 1',$,$,$,$,$,$)",
+            $"IFCWALL('{G()}',$,'Стена 2',$,$,$,$,$,$)",
+            $"IFCWALL('{G()}',$,'Временная',$,$,$,$,$,$)",
+            $"IFCWALL('{G()}',$,'Стена 4',$,$,$,$,$,$)",
+            "IFCMATERIAL('Кирпич',$,$)", "IFCMATERIAL('Бетон',$,$)",
+            $"IFCRELASSOCIATESMATERIAL('{G()}',$,$,$,(#1),#5)", $"IFCRELASSOCIATESMATERIAL('{G()}',$,$,$,(#2),#6)",
+            "IFCCLASSIFICATION($,$,$,'МССК',$,$,$)", "IFCCLASSIFICATION($,$,$,'Uniclass',$,$,$)",
+            "IFCCLASSIFICATIONREFERENCE($,'ЭЛ 10',$,#9,$,$)", "IFCCLASSIFICATIONREFERENCE($,'EF_25',$,#10,$,$)",
+            $"IFCRELASSOCIATESCLASSIFICATION('{G()}',$,$,$,(#1),#11)", $"IFCRELASSOCIATESCLASSIFICATION('{G()}',$,$,$,(#4),#12)")));
+        var res = Ids.Run(new List<Tuple<IdsFile, List<Model>>>
+            { Tuple.Create(Ids.Parse(ids, "walls"), new List<Model> { new Model("Дом", els) }) });
+
+        Assert.Equal(new[] { "Временная", "Стена 2", "Стена 4" }, res.Elements.Values.Select(e => e.Name).Order());
+    }
+
+    [Fact]
     public void ExportWithoutProjectOrIfcFails()
     {
         var none = new RengaBridge(Fixture.App());
