@@ -53,33 +53,31 @@ namespace IxtaTix
         public static double? Num(object v, bool strings = false)
         {
             if (v is bool) return null;
-            if (v is double) { double d = (double)v; return d; }
-            if (v is long) { long n = (long)v; return n; }
-            if (v is int) { int n = (int)v; return n; }
-            if (v is float) { float n = (float)v; return n; }
-            if (v is decimal) { decimal n = (decimal)v; return (double)n; }
-            if (strings && v is string)
+            if (v is double d) return d;
+            if (v is long l) return l;
+            if (v is int i) return i;
+            if (v is float f) return f;
+            if (v is decimal m) return (double)m;
+            if (strings && v is string str)
             {
-                string s = ((string)v).Trim().Replace(",", ".").Replace(" ", "");
-                double d;
-                return s.Length > 0 && double.TryParse(s, NumberStyles.Float, Inv, out d) ? d : (double?)null;
+                string s = str.Trim().Replace(",", ".").Replace(" ", "");
+                return s.Length > 0 && double.TryParse(s, NumberStyles.Float, Inv, out d) ? d : null;
             }
             return null;
         }
 
         public static string ValStr(object v)
         {
-            if (v is bool) return ((bool)v) ? "true" : "false";
+            if (v is bool b) return b ? "true" : "false";
             if (v == null) return "";
-            if (v is double)
+            if (v is double d)
             {
-                double d = (double)v;
                 if (!double.IsInfinity(d) && !double.IsNaN(d) && d == Math.Floor(d) && Math.Abs(d) < 1e15)
                     return ((long)d).ToString(Inv);
                 return d.ToString("F10", Inv).TrimEnd('0').TrimEnd('.');
             }
-            if (v is long) { long n = (long)v; return n.ToString(Inv); }
-            if (v is int) { int n = (int)v; return n.ToString(Inv); }
+            if (v is long l) return l.ToString(Inv);
+            if (v is int i) return i.ToString(Inv);
             return Convert.ToString(v, Inv);
         }
 
@@ -127,7 +125,7 @@ namespace IxtaTix
             }
             if (m.Len.Count > 0)
             {
-                int n = PyLen(s);
+                int n = CodePoints(s);
                 foreach (KeyValuePair<string, int> b in m.Len)
                 {
                     if (b.Key == "=" && n != b.Value) return false;
@@ -139,7 +137,7 @@ namespace IxtaTix
         }
 
         /// <summary>Длина строки в кодовых точках: суррогатная пара считается за один символ.</summary>
-        static int PyLen(string s) { return s.Count(delegate (char c) { return !char.IsLowSurrogate(c); }); }
+        static int CodePoints(string s) { return s.Count(delegate (char c) { return !char.IsLowSurrogate(c); }); }
 
         static string Op(string op) { return op == ">=" ? "≥" : (op == "<=" ? "≤" : op); }
 
@@ -318,7 +316,7 @@ namespace IxtaTix
             if (String.IsNullOrEmpty(value)) return def;
             if (value == "unbounded") return null;
             int i;
-            return int.TryParse(value, NumberStyles.Integer, Inv, out i) ? (int?)i : def;
+            return int.TryParse(value, NumberStyles.Integer, Inv, out i) ? i : def;
         }
 
         public static IdsFile Parse(string text, string label = "IDS", string path = "")
@@ -675,7 +673,7 @@ namespace IxtaTix
                     };
                     Dictionary<string, int> groups = new Dictionary<string, int>();
                     List<string> order = new List<string>();
-                    int total2 = 0, failedTotal = 0;
+                    int found = 0, failedTotal = 0;
                     foreach (Model model in models)
                     {
                         int mTotal = 0, mFail = 0;
@@ -715,17 +713,17 @@ namespace IxtaTix
                                 er = rr.Elements[key] = new ElementRecord { Model = model.Name, Id = el.Id, CatId = el.CatId, Category = el.Category, Name = el.Name, Ifc = el.Ifc };
                             er.Entries.Add(Tuple.Create(idsFile.Label, spec.Name, errs));
                         }
-                        total2 += mTotal;
+                        found += mTotal;
                         failedTotal += mFail;
                         r.PerModel.Add(new PerModel { Model = model.Name, Total = mTotal, Failed = mFail });
                     }
-                    if (spec.MinOcc > 0 && total2 < spec.MinOcc) r.Notes.Add(total2 == 0 ? "В моделях не найдено ни одного подходящего элемента, а он обязателен" : "Найдено " + total2 + " элементов, требуется не меньше " + spec.MinOcc);
-                    if (spec.MaxOcc != null && spec.MaxOcc != 0 && total2 > spec.MaxOcc) r.Notes.Add("Найдено " + total2 + " элементов, допускается не больше " + spec.MaxOcc);
+                    if (spec.MinOcc > 0 && found < spec.MinOcc) r.Notes.Add(found == 0 ? "В моделях не найдено ни одного подходящего элемента, а он обязателен" : "Найдено " + found + " элементов, требуется не меньше " + spec.MinOcc);
+                    if (spec.MaxOcc != null && spec.MaxOcc != 0 && found > spec.MaxOcc) r.Notes.Add("Найдено " + found + " элементов, допускается не больше " + spec.MaxOcc);
                     if (spec.Unsupported.Count > 0) r.Notes.Add("Не проверяется: " + string.Join(", ", spec.Unsupported.Distinct().OrderBy(delegate (string x) { return x; }, StringComparer.Ordinal)));
-                    r.Total = total2;
+                    r.Total = found;
                     r.Failed = failedTotal;
-                    r.Passed = total2 - failedTotal;
-                    r.Ok = failedTotal == 0 && total2 >= spec.MinOcc && (spec.MaxOcc == null || spec.MaxOcc == 0 || total2 <= spec.MaxOcc);
+                    r.Passed = found - failedTotal;
+                    r.Ok = failedTotal == 0 && found >= spec.MinOcc && (spec.MaxOcc == null || spec.MaxOcc == 0 || found <= spec.MaxOcc);
                     r.ErrorGroups = order.Select(delegate (string g, int i) { return Tuple.Create(g, i); })
                         .OrderBy(delegate (Tuple<string, int> x) { return -groups[x.Item1]; }).ThenBy(delegate (Tuple<string, int> x) { return x.Item2; })
                         .Select(delegate (Tuple<string, int> x) { return new ErrGroup { Msg = x.Item1, Count = groups[x.Item1] }; }).ToList();
@@ -746,7 +744,7 @@ namespace IxtaTix
         public static string SpecTitle(string name)
         {
             string n = string.Join(" ", (name ?? "").Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
-            string cut = System.Text.RegularExpressions.Regex.Replace(n, @"\s*Класс IFC:\s*\S+\s*$", "").Trim();
+            string cut = Regex.Replace(n, @"\s*Класс IFC:\s*\S+\s*$", "").Trim();
             return cut.Length > 0 ? cut : n;
         }
 

@@ -170,7 +170,7 @@ namespace IxtaTix {
             if (unavailable != null) foreach (var u in unavailable) Unavailable.Add(u.ToUpperInvariant());
         }
 
-        public System.Collections.Generic.IEnumerable<El> Candidates(List<string> classes) {
+        public IEnumerable<El> Candidates(List<string> classes) {
             if (classes == null) return Elements;
             if (index == null) {
                 index = new Dictionary<string, List<El>>();

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -240,7 +238,7 @@ namespace IxtaTix
                 case "IFCBOOLEAN": return (v as Enum)?.V == "T";
                 case "IFCLOGICAL":
                     var l = (v as Enum)?.V;
-                    return l == "T" ? (object)true : l == "F" ? (object)false : "UNKNOWN";
+                    return l == "T" ? true : l == "F" ? false : "UNKNOWN";
                 case "IFCLENGTHMEASURE":
                 case "IFCPOSITIVELENGTHMEASURE":
                 case "IFCNONNEGATIVELENGTHMEASURE":

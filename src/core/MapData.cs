@@ -188,8 +188,7 @@ namespace IxtaTix
             string mt = pr.MainType();
 
             // сила меры типа свойства
-            string nlz = mt.ToLowerInvariant(), dmeasure = "", dkind;
-            dmeasure = measure.TryGetValue(nlz, out dkind) ? dkind : "";
+            string dmeasure = measure.TryGetValue(mt.ToLowerInvariant(), out string dkind) ? dkind : "";
             var readKinds = new SortedSet<string>(StringComparer.Ordinal);
 
             foreach (MElem el in els)

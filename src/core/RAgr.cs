@@ -552,8 +552,8 @@ namespace IxtaTix
                     {
                         if (sec == "attributes" && string.Equals(lay.Key, it.Item3, StringComparison.OrdinalIgnoreCase))
                         { dup = true; break; }
-                        var pset2 = lay.Value as JsonObject;
-                        if (pset2 != null && pset2.Any(p => string.Equals(p.Key, it.Item3, StringComparison.OrdinalIgnoreCase)))
+                        var ps = lay.Value as JsonObject;
+                        if (ps != null && ps.Any(p => string.Equals(p.Key, it.Item3, StringComparison.OrdinalIgnoreCase)))
                         { dup = true; break; }
                     }
                     if (dup) break;

@@ -94,7 +94,7 @@ namespace IxtaTix
         {
             DataRow r = Dt.NewRow();
             for (int k = 0; k < values.Length; k++)
-                r[k] = values[k] ?? (object)DBNull.Value;
+                r[k] = values[k] ?? DBNull.Value;
             Dt.Rows.Add(r);
             return r;
         }
