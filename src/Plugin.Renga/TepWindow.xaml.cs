@@ -1,4 +1,3 @@
-using Renga;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

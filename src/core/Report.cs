@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Web;
-using Renga;
 
 namespace IxtaTix
 {
