@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using System.Text.Json;
 
 namespace IxtaTix
 {
@@ -27,33 +29,33 @@ namespace IxtaTix
         public static RMap Load(string path)
         {
             RMap m = new RMap { Path = path };
-            string txt = File.ReadAllText(path, System.Text.Encoding.UTF8);
-            using (System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(txt,
-                new System.Text.Json.JsonDocumentOptions
-                    { AllowTrailingCommas = true, CommentHandling = System.Text.Json.JsonCommentHandling.Skip }))
+            string txt = File.ReadAllText(path, Encoding.UTF8);
+            using (JsonDocument doc = JsonDocument.Parse(txt,
+                new JsonDocumentOptions
+                    { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip }))
             {
-                foreach (System.Text.Json.JsonProperty e in doc.RootElement.EnumerateObject())
+                foreach (JsonProperty e in doc.RootElement.EnumerateObject())
                 {
-                    if (e.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                    if (e.Value.ValueKind != JsonValueKind.Object) continue;
                     string cls = e.Name.Split('.')[0];
                     Dictionary<string, Tuple<string, string>> o;
                     if (!m.ByClass.TryGetValue(cls, out o))
                         m.ByClass[cls] = o = new Dictionary<string, Tuple<string, string>>(StringComparer.OrdinalIgnoreCase);
-                    foreach (System.Text.Json.JsonProperty p in e.Value.EnumerateObject())
+                    foreach (JsonProperty p in e.Value.EnumerateObject())
                     {
-                        if (p.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
+                        if (p.Value.ValueKind != JsonValueKind.Object) continue;
                         if (p.Name == "attributes")
                         {
-                            foreach (System.Text.Json.JsonProperty a in p.Value.EnumerateObject())
-                                if (a.Value.ValueKind == System.Text.Json.JsonValueKind.String && !o.ContainsKey(a.Name))
+                            foreach (JsonProperty a in p.Value.EnumerateObject())
+                                if (a.Value.ValueKind == JsonValueKind.String && !o.ContainsKey(a.Name))
                                     o[a.Name] = Tuple.Create("(атрибут)", a.Value.GetString());
                             continue;
                         }
-                        foreach (System.Text.Json.JsonProperty k in p.Value.EnumerateObject())
+                        foreach (JsonProperty k in p.Value.EnumerateObject())
                         {
-                            if (k.Value.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
-                            foreach (System.Text.Json.JsonProperty f in k.Value.EnumerateObject())
-                                if (f.Value.ValueKind == System.Text.Json.JsonValueKind.String && !o.ContainsKey(f.Name))
+                            if (k.Value.ValueKind != JsonValueKind.Object) continue;
+                            foreach (JsonProperty f in k.Value.EnumerateObject())
+                                if (f.Value.ValueKind == JsonValueKind.String && !o.ContainsKey(f.Name))
                                     o[f.Name] = Tuple.Create(k.Name, f.Value.GetString());
                         }
                     }

@@ -5,7 +5,7 @@ namespace IxtaTix
 {
     public static class RengaParams
     {
-        // Optional: friendly name by Guid
+        // friendly name by Guid
         public static string Name(Guid g) =>
             Names.TryGetValue(g, out var n) ? n : g.ToString();
 
