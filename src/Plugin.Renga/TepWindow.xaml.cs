@@ -129,7 +129,7 @@ namespace IxtaTix {
 				res = TepCore.Compute(spaces, inp.Civil, inp.Site);
 				if (inp.FromRenga > 0) res.Notes.Insert(0,
 					"Правило «площадь Renga»: RUS_Area пуст у " + inp.FromRenga + " пом. — взята площадь пола помещения Renga (" +
-					spaces.Where(x => x.AreaFromRevit).Sum(x => x.Area).ToString("#,0.##", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) +
+					spaces.Where(x => x.AreaFromRenga).Sum(x => x.Area).ToString("#,0.##", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) +
 					" м²) — в таблице ТЭП отдельный столбец. Сайт по IFC такие помещения не посчитает, пока RUS_Area пуст.");
 				if (inp.Augmented.Count > 0) res.Notes.Insert(0,
 					"Этих свойств нет в файле сопоставления — взяты из свойств Renga с тем же именем, но в IFC (и на сайт) они не попадут: " +
@@ -170,7 +170,7 @@ namespace IxtaTix {
 		private void ShowTep()
 		{
 			if (!ready) return;
-			var fromR = res != null && res.FromRevit.Count > 0;
+			var fromR = res != null && res.FromRenga.Count > 0;
 			var cols = new List<object> { "on", "Записать", typeof(bool), "title", "Показатель", typeof(string), "tag", "Тег XML", typeof(string), "xml", "В XML", typeof(string), "got", "Собрано", typeof(string) };
 			if (fromR) { cols.AddRange(new object[] { "fromrevit", "в т.ч. площадь Renga", typeof(string) }); }
 			cols.AddRange(new object[] { "delta", "Δ", typeof(string), "cnt", "Помещений", typeof(string), "h_key", "", typeof(string), "h_st", "", typeof(string) });
@@ -191,7 +191,7 @@ namespace IxtaTix {
 				}
 				var cnt = res != null && res.Counts.TryGetValue(ind.Key, out var c) ? c.ToString(Inv) : "";
 				var row = new List<object> { bold, ind.Title, string.Join(" / ", ind.Tags), ind.IsCount ? (xml.HasValue ? xml.Value.ToString("0", Inv) : "") : N2(xml), ind.IsCount ? (got.HasValue ? got.Value.ToString("0", Inv) : "") : N2(got) };
-				if (fromR) { row.Add(res != null && res.FromRevit.TryGetValue(ind.Key, out var rv) ? N2(rv) : ""); }
+				if (fromR) { row.Add(res != null && res.FromRenga.TryGetValue(ind.Key, out var rv) ? N2(rv) : ""); }
 				row.AddRange(new object[] { delta, cnt, ind.Key, st });
 				tepT.Add(row.ToArray());
 			}
@@ -295,7 +295,7 @@ namespace IxtaTix {
 					var x = res.Spaces[i];
 					if (chkUnmatched.IsChecked == true && x.Matched) continue;
 					var row = new object[] { x.Model, x.Id, x.Number, x.RoomName, x.RusName, x.MsskName, x.GroupType, x.GroupNum, x.Obj, x.Sub, x.Storey,
-						Math.Round(x.Area, 2), x.AreaFromRevit ? "Renga" : "RUS_Area", B(x.Basement), B(x.ResRoom), x.Fno,
+						Math.Round(x.Area, 2), x.AreaFromRenga ? "Renga" : "RUS_Area", B(x.Basement), B(x.ResRoom), x.Fno,
 						string.Join("; ", x.Rows), i, x.Matched ? "" : "warning" };
 					if (flt.Length > 0 && !row.Any(v => Convert.ToString(v, Inv)!.ToLowerInvariant().Contains(flt))) continue;
 					spaceT.Add(row);

@@ -190,7 +190,7 @@ namespace IxtaTix
                                     NumberStyles.Float, CultureInfo.InvariantCulture, out a);
                                 if (a <= 0) double.TryParse(RAgr.Read(mo, new RSrc { Kind = "qty", Id = RengaQty.GrossFloorArea }),
                                     NumberStyles.Float, CultureInfo.InvariantCulture, out a);
-                                if (a > 0) { sp.Area = Math.Round(a, 4); sp.AreaFromRevit = true; input.FromRenga++; }
+                                if (a > 0) { sp.Area = Math.Round(a, 4); sp.AreaFromRenga = true; input.FromRenga++; }
                             }
                         }
                         input.Spaces.Add(sp);

@@ -14,7 +14,7 @@ namespace IxtaTix
     {
         public string Model = "", Id = "", Uid = "", Number = "", RoomName = "", RusName = "", MsskName = "", MsskCode = "";
         public string GroupType = "", GroupNum = "", Obj = "", Sub = "", Storey = "", Fno = "";
-        public bool Host, AreaFromRevit;
+        public bool Host, AreaFromRenga;
         public double Area;
         public bool? Basement, ResRoom;
         /// <summary>Строки ТЭП, в которые вошло помещение («3. СПП», «4.1 наземная», …).</summary>
@@ -42,7 +42,7 @@ namespace IxtaTix
         public Dictionary<string, double> Values = new Dictionary<string, double>();
         public Dictionary<string, int> Counts = new Dictionary<string, int>();
         /// <summary>Часть значения от помещений, площадь которых взята из Renga.</summary>
-        public Dictionary<string, double> FromRevit = new Dictionary<string, double>();
+        public Dictionary<string, double> FromRenga = new Dictionary<string, double>();
         public List<string> Notes = new List<string>();
         public List<TepSpace> Spaces = new List<TepSpace>();
         public List<TepApartment> Apartments = new List<TepApartment>();
@@ -95,13 +95,13 @@ namespace IxtaTix
         {
             r.Values[key] = (r.Values.TryGetValue(key, out double x) ? x : 0) + v;
             r.Counts[key] = (r.Counts.TryGetValue(key, out int n) ? n : 0) + 1;
-            if (fromRenga) r.FromRevit[key] = (r.FromRevit.TryGetValue(key, out double y) ? y : 0) + v;
+            if (fromRenga) r.FromRenga[key] = (r.FromRenga.TryGetValue(key, out double y) ? y : 0) + v;
         }
 
         static void Row(TepResult r, TepSpace s, string row, params string[] keys)
         {
             s.Rows.Add(row);
-            foreach (string k in keys) Add(r, k, s.Area, s.AreaFromRevit);
+            foreach (string k in keys) Add(r, k, s.Area, s.AreaFromRenga);
         }
 
         public static TepResult Compute(List<TepSpace> spaces, List<TepCivil> civil, double? site)
