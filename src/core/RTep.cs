@@ -46,7 +46,7 @@ namespace IxtaTix
 
         /// <summary>Карта выгрузки: копия пользовательской карты, в которую недостающие слоты
         /// дописываются свойствами Renga с тем же именем. Пользовательская карта не трогается.</summary>
-        public static string AugmentedMap(Renga.IProject project, string mapPath, List<string> log)
+        public static string AugmentedMap(IProject project, string mapPath, List<string> log)
         {
             RMap map = null;
             if (!string.IsNullOrEmpty(mapPath) && File.Exists(mapPath)) map = RMap.Load(mapPath);
