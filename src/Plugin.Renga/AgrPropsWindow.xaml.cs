@@ -36,7 +36,6 @@ namespace IxtaTix {
     void Refresh() {
       string why; map = LoadMap(mapCombo, out why);
       typeCls = RAgr.TypeClasses(TypeMapPath());
-      var pm = Project.PropertyManager;
       bool useNative = chkNative.IsChecked == true;
 
       rows = new List<Row>();

@@ -18,8 +18,8 @@ namespace IxtaTix
    // классам IFC).
    public partial class ElemCodesWindow : AgrWindow
    {
-      static readonly Brush BrOk = Fz(143, 214, 143), BrWarn = Fz(243, 197, 83), BrBad = Fz(255, 143, 122);
-      static Brush Fz(byte r, byte g, byte b)
+      static readonly Brush BrOk = Frozen(143, 214, 143), BrWarn = Frozen(243, 197, 83), BrBad = Frozen(255, 143, 122);
+      static Brush Frozen(byte r, byte g, byte b)
       {
          var br = new SolidColorBrush(Color.FromRgb(r, g, b));
          br.Freeze();
@@ -324,7 +324,7 @@ namespace IxtaTix
       }
       void OnSelectRenga(object s, RoutedEventArgs e)
       {
-         SelectInRenga(SelRows().SelectMany(r => ((Grp)groups[(int)r["h_i"]]).Ids));
+         SelectInRenga(SelRows().SelectMany(r => groups[(int)r["h_i"]].Ids));
       }
 
       // ----- Запись --------------------------------------------------------

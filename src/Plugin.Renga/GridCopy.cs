@@ -49,7 +49,7 @@ namespace IxtaTix
             try
             {
                 var rows = (all ? ((g.ItemsSource as System.Collections.IEnumerable) ?? Array.Empty<object>()).Cast<object>().ToList()
-                    : ((System.Collections.IEnumerable)g.SelectedItems).Cast<object>().ToList());
+                    : g.SelectedItems.Cast<object>().ToList());
                 if (rows.Count == 0) { status?.Invoke("Нечего копировать: выберите строки или используйте «Копировать всю таблицу»."); return; }
                 System.Windows.Clipboard.SetText(BuildText(g, rows, subst, extra));
                 status?.Invoke("Скопировано строк: " + rows.Count + " — вставьте в Excel или письмо");

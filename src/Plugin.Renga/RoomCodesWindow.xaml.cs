@@ -23,8 +23,8 @@ namespace IxtaTix
     /// </summary>
     public partial class RoomCodesWindow : AgrWindow
     {
-        static readonly Brush BrOk = Fz(0x8F, 0xD6, 0x8F), BrWarn = Fz(0xF3, 0xC5, 0x53), BrBad = Fz(0xFF, 0x8F, 0x7A);
-        static Brush Fz(byte r, byte g, byte b) { var x = new SolidColorBrush(Color.FromRgb(r, g, b)); x.Freeze(); return x; }
+        static readonly Brush BrOk = Frozen(0x8F, 0xD6, 0x8F), BrWarn = Frozen(0xF3, 0xC5, 0x53), BrBad = Frozen(0xFF, 0x8F, 0x7A);
+        static Brush Frozen(byte r, byte g, byte b) { var x = new SolidColorBrush(Color.FromRgb(r, g, b)); x.Freeze(); return x; }
 
         List<MsskCode> cls;                         // классификатор (загруженный или встроенный)
         Dictionary<string, string> userDict;        // выученное пользователем: нормализованное имя → код

@@ -104,8 +104,7 @@ namespace IxtaTix
         void OnMapChanged(object s, RoutedEventArgs e)
         {
             if (!ready) return;
-            string reason;
-            map = LoadMap(mapCombo, out reason);
+            map = LoadMap(mapCombo, out _);
             RememberMapping(mapCombo);
             checks.Clear(); ifcEls = null; tepIn = null; tepRes = null;
             if (curRule != null) OnRuleSelected(null, null);
@@ -214,7 +213,7 @@ namespace IxtaTix
         {
             var m = AreaRe.Match(text ?? "");
             Func<Group, double?> D = g =>
-                g.Success && double.TryParse(g.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : (double?)null;
+                g.Success && double.TryParse(g.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
             if (!m.Success) return new AreaRow { Title = text };
             var key = KeyByTitle(m.Groups[1].Value.Trim());
             return new AreaRow { Title = m.Groups[1].Value.Trim(), Attr = D(m.Groups[2]),
