@@ -14,11 +14,10 @@ namespace IxtaTix
         static bool Joined(Poly a, Poly b)
         {
             if (!a.Near(b, Touch)) return false;
-            double qx, qy, qs;
             for (int i = 0; i < a.N; i++)
-                if (b.Nearest(a.X[i], a.Y[i], Touch, out qx, out qy, out qs) <= Touch || b.Inside(a.X[i], a.Y[i])) return true;
+                if (b.Nearest(a.X[i], a.Y[i], Touch, out _, out _, out _) <= Touch || b.Inside(a.X[i], a.Y[i])) return true;
             for (int i = 0; i < b.N; i++)
-                if (a.Nearest(b.X[i], b.Y[i], Touch, out qx, out qy, out qs) <= Touch || a.Inside(b.X[i], b.Y[i])) return true;
+                if (a.Nearest(b.X[i], b.Y[i], Touch, out _, out _, out _) <= Touch || a.Inside(b.X[i], b.Y[i])) return true;
             return a.Cross(b, Touch).Count > 0;
         }
 

@@ -225,12 +225,11 @@ namespace PriviVia
         // вершина или середина участка кольца A внутри B (не на границе) или центр A внутри B
         static double[] Overlap(Poly a, Poly b)
         {
-            double qx, qy, qs;
             for (int i = 0; i < a.N - 1; i++)
                 foreach (double f in new[] { 0, 0.5 })                // вершина и середина участка
                 {
                     double x = a.X[i] + f * (a.X[i + 1] - a.X[i]), y = a.Y[i] + f * (a.Y[i + 1] - a.Y[i]);
-                    if (b.Inside(x, y) && b.Nearest(x, y, double.MaxValue, out qx, out qy, out qs) > Eps) return new[] { x, y };
+                    if (b.Inside(x, y) && b.Nearest(x, y, double.MaxValue, out _, out _, out _) > Eps) return new[] { x, y };
                 }
             double s = Signed(a), cx = 0, cy = 0;
             if (Math.Abs(s) <= 0) return null;
@@ -240,7 +239,7 @@ namespace PriviVia
                 cx += (a.X[i] + a.X[i + 1]) * f; cy += (a.Y[i] + a.Y[i + 1]) * f;
             }
             cx /= 6 * s; cy /= 6 * s;
-            return b.Inside(cx, cy) && a.Inside(cx, cy) && b.Nearest(cx, cy, double.MaxValue, out qx, out qy, out qs) > Eps ? new[] { cx, cy } : null;
+            return b.Inside(cx, cy) && a.Inside(cx, cy) && b.Nearest(cx, cy, double.MaxValue, out _, out _, out _) > Eps ? new[] { cx, cy } : null;
         }
 
         // пересечение границ не в вершинах
@@ -323,9 +322,9 @@ namespace PriviVia
         {
             for (int i = 0; i < l.N - 1; i++)
             {
-                double lo = double.MaxValue, hi = double.MinValue, t, u;
+                double lo = double.MaxValue, hi = double.MinValue, t;
                 for (int j = 0; j < w.N - 1; j++)
-                    if (Poly.SegX(l.X[i], l.Y[i], l.X[i + 1], l.Y[i + 1], w.X[j], w.Y[j], w.X[j + 1], w.Y[j + 1], out t, out u))
+                    if (Poly.SegX(l.X[i], l.Y[i], l.X[i + 1], l.Y[i + 1], w.X[j], w.Y[j], w.X[j + 1], w.Y[j + 1], out t, out _))
                     { lo = Math.Min(lo, t); hi = Math.Max(hi, t); }
                 double len = l.S[i + 1] - l.S[i], dx = l.X[i + 1] - l.X[i], dy = l.Y[i + 1] - l.Y[i], m = (lo + hi) / 2;
                 if (lo * len <= Eps || (1 - hi) * len <= Eps || (hi - lo) * len <= Eps || !w.Inside(l.X[i] + m * dx, l.Y[i] + m * dy)

@@ -119,9 +119,9 @@ namespace PriviVia
             int i0 = Seg(s0), i1 = Seg(s1);
             for (int i = i0; i <= i1; i++)
             {
-                double x0, y0, x1, y1; double t;
+                double x0, y0, x1, y1;
                 At(Math.Max(S[i], s0), out x0, out y0); At(Math.Min(S[i + 1], s1), out x1, out y1);
-                dM = Math.Min(dM, SegDist(px, py, x0, y0, x1, y1, out t));
+                dM = Math.Min(dM, SegDist(px, py, x0, y0, x1, y1, out _));
             }
             return dM;
         }
