@@ -61,7 +61,7 @@ namespace IxtaTix
             if (strings && v is string str)
             {
                 string s = str.Trim().Replace(",", ".").Replace(" ", "");
-                return s.Length > 0 && double.TryParse(s, NumberStyles.Float, Inv, out d) ? d : null;
+                return s.Length > 0 && double.TryParse(s, NumberStyles.Float, Inv, out double parsed) ? parsed : null;
             }
             return null;
         }
