@@ -150,9 +150,15 @@ namespace IxtaTix
         {
             if (s.IndexOf('\\') < 0) return s;
             var sb = new StringBuilder();
+            int page = 0; // \PA\…\PI\ — ISO 8859-1…9 для \S\
             for (int i = 0; i < s.Length;)
             {
-                if (s[i] == '\\' && i + 3 < s.Length && s[i + 1] == 'X' && s[i + 2] == '2' && s[i + 3] == '\\')
+                if (s[i] == '\\' && i + 3 < s.Length && s[i + 1] == 'P' && s[i + 2] >= 'A' && s[i + 2] <= 'I' && s[i + 3] == '\\')
+                {
+                    page = s[i + 2] - 'A';
+                    i += 4;
+                }
+                else if (s[i] == '\\' && i + 3 < s.Length && s[i + 1] == 'X' && s[i + 2] == '2' && s[i + 3] == '\\')
                 {
                     i += 4;
                     while (i + 4 <= s.Length && !(s[i] == '\\' && s[i + 1] == 'X' && s[i + 2] == '0'))
@@ -179,7 +185,7 @@ namespace IxtaTix
                 }
                 else if (s[i] == '\\' && i + 3 < s.Length && s[i + 1] == 'S' && s[i + 2] == '\\')
                 {
-                    sb.Append((char)(s[i + 3] + 128));
+                    sb.Append(page == 0 ? (char)(s[i + 3] + 128) : CodePagesEncodingProvider.Instance.GetEncoding(28591 + page).GetString(new[] { (byte)(s[i + 3] + 128) })[0]);
                     i += 4;
                 }
                 else if (s[i] == '\\' && i + 1 < s.Length && s[i + 1] == '\\') { sb.Append('\\'); i += 2; }

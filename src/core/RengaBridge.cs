@@ -39,7 +39,8 @@ namespace IxtaTix
             get
             {
                 if (InstallOverride != null) return InstallOverride;
-                string exe = Process.GetCurrentProcess().MainModule?.FileName;
+                using Process self = Process.GetCurrentProcess();
+                string exe = self.MainModule?.FileName;
                 return exe == null ? "" : Path.GetDirectoryName(exe);
             }
         }
@@ -291,7 +292,7 @@ namespace IxtaTix
                     {
                         if (!pm.IsPropertyAssignedToType(prop, t)) { pm.AssignPropertyToType(prop, t); st.Assigned++; }
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) { if (st.FirstError == "") st.FirstError = ex.Message; }
                 }
 
                 foreach (KeyValuePair<int, string> kv in values)

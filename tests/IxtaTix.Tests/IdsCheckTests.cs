@@ -50,6 +50,9 @@ public class IdsCheckTests
         var props = bad.GetProperties();
         Assert.Contains("FireRating", props.Get(st.Property).GetStringValue());
         Assert.False(good.GetProperties().Get(st.Property).HasValue());
+
+        // свойство, которое уже нельзя назначить типу: причина — та, что назвала Renga
+        Assert.Equal("property is not registered", rb.WriteProperty(Guid.NewGuid(), "", values, "", false).FirstError);
     }
 
     [Fact]
@@ -64,7 +67,7 @@ public class IdsCheckTests
             $"IFCWALL('{G()}',$,'Стена 1',$,$,$,$,$,$)",
             $"IFCWALL('{G()}',$,'Стена 2',$,$,$,$,$,$)",
             $"IFCWALL('{G()}',$,'Временная',$,$,$,$,$,$)",
-            $"IFCWALL('{G()}',$,'Стена 4',$,$,$,$,$,$)",
+            $@"IFCWALL('{G()}',$,'\PE\\S\A\S\b\S\U\S\]\S\P 4',$,$,$,$,$,$)",
             "IFCMATERIAL('Кирпич',$,$)", "IFCMATERIAL('Бетон',$,$)",
             $"IFCRELASSOCIATESMATERIAL('{G()}',$,$,$,(#1),#5)", $"IFCRELASSOCIATESMATERIAL('{G()}',$,$,$,(#2),#6)",
             "IFCCLASSIFICATION($,$,$,'МССК',$,$,$)", "IFCCLASSIFICATION($,$,$,'Uniclass',$,$,$)",

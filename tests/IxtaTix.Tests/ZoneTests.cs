@@ -96,6 +96,7 @@ public class ZoneTests
             Area(1, 12, Ring(1, 0, 0, 4000, 0, 4000, 3000, 0, 3000)),
             Area(2, 9, Ring(2, 3000, 0, 6000, 0, 6000, 3000, 3000, 3000)) } });
         var p = Only(res.Areas[0].Places, "overlap");
+        Assert.Contains(2L, p.Ids);
         Assert.Contains(2L, Only(res.Areas[1].Places, "overlap").Ids);
         Assert.InRange(p.X, 3000, 4000);
     }

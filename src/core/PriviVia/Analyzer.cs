@@ -212,7 +212,9 @@ namespace PriviVia
                     if (!A.Near(B, -Eps)) continue;
                     double[] at = Overlap(A, B) ?? Overlap(B, A) ?? Crossing(A, B);
                     if (at == null) continue;
-                    Put(Make("overlap", ZoneCore.Titles["overlap"] + " с «" + Label(areas[j]) + "»", 0, areas[i].Id, at[0], at[1]), areas[i].Id);
+                    var first = Make("overlap", ZoneCore.Titles["overlap"] + " с «" + Label(areas[j]) + "»", 0, areas[i].Id, at[0], at[1]);
+                    first.Id(areas[j].Id);
+                    Put(first, areas[i].Id);
                     var it = Make("overlap", ZoneCore.Titles["overlap"] + " с «" + Label(areas[i]) + "»", 0, areas[j].Id, at[0], at[1]);
                     it.Id(areas[i].Id);
                     Put(it, areas[j].Id);
