@@ -163,7 +163,11 @@ namespace IxtaTix
                     op.Commit();
                 }
             }
-            catch (Exception ex) { LoadMap(); Msg("Запись не выполнена: " + ex.Message); return; }
+            catch (Exception ex)
+            {
+                foreach (DataRow r in tick) { r["state"] = ""; r["h_st"] = ""; } // операция отменена
+                LoadMap(); Msg("Запись не выполнена: " + ex.Message); return;
+            }
             acfg.Save();
             LoadMap();
             string result = "Записано: " + done + " · без изменений: " + kept + " · не удалось: " + bad;

@@ -378,7 +378,11 @@ namespace IxtaTix
                op.Commit();
             }
          }
-         catch (Exception ex) { LoadMap(); Msg("Запись не выполнена: " + ex.Message); return; }
+         catch (Exception ex)
+         {
+            foreach (DataRow r in tick) r["state"] = ""; // операция отменена
+            LoadMap(); Msg("Запись не выполнена: " + ex.Message); return;
+         }
 
          acfg.Set("elcodes_dict", userDict.ToDictionary(k => k.Key, k => (object)k.Value)); acfg.Save();
          UpdateDictInfo();

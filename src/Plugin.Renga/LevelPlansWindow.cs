@@ -177,6 +177,11 @@ namespace IxtaTix
             }
             catch (Exception ex)
             {
+                // операция отменена: строкам — прежние имена и пустой результат
+                foreach (var r in all)
+                    foreach (System.Data.DataRow dr in chosen)
+                        if ((int)dr["h_id"] == r.Id) { dr["view"] = r.Name; dr["state"] = ""; }
+                UpdateRows();
                 Msg("Переименование не выполнено: " + ex.Message);
                 return;
             }

@@ -407,6 +407,7 @@ namespace IxtaTix
             }
             specGrid.ItemsSource = rows;
             itemGrid.ItemsSource = null;
+            curItems = new List<Item>();
             hintBox.Visibility = Visibility.Collapsed;
             resSummary.Text = string.Format("ОБЪЕКТОВ С ОШИБКАМИ: {0} из {1}  ·  СПЕЦИФИКАЦИЙ С ОШИБКАМИ: {2} из {3}",
                 res.FailedCount, res.Checked, cnt["fail"], res.Applicable);

@@ -324,7 +324,11 @@ namespace IxtaTix
                     op.Commit();
                 }
             }
-            catch (Exception ex) { LoadMap(); Msg("Запись не выполнена: " + ex.Message); return; }
+            catch (Exception ex)
+            {
+                foreach (var r in rows) r["state"] = ""; // операция отменена
+                LoadMap(); Msg("Запись не выполнена: " + ex.Message); return;
+            }
             acfg.Set("codes_dict", userDict.ToDictionary(k => k.Key, k => (object)k.Value)); acfg.Save();
             UpdateDictInfo();
             LoadMap();

@@ -721,7 +721,8 @@ namespace IxtaTix
             try
             {
                 var mv = RApp.ActiveView as IModelView;
-                if (mv != null) mv.SetObjectsVisibility(hidden.ToArray(), true);
+                if (mv == null) { Msg("Откройте в Renga вид модели (3D или план уровня)."); return; }
+                mv.SetObjectsVisibility(hidden.ToArray(), true);
                 if (s != null) Status("Показаны скрытые объекты: " + hidden.Count, null);
                 hidden.Clear();
             }
